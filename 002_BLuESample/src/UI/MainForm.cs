@@ -41,10 +41,10 @@ namespace BLuESample.UI
                 // link when idle and stops it otherwise.
                 if (string.IsNullOrEmpty(_LinkageManager.LinkageNo))
                 {
-                    var mode = LinkageMode.PushValue;
+                    var mode = LinkageMode.Push;
                     // Push is the default; request mode is chosen only when its radio button is
                     // checked.
-                    if (this.radRequest.Checked) mode = LinkageMode.RequestValue;
+                    if (this.radRequest.Checked) mode = LinkageMode.Request;
 
                     var result = _LinkageManager.StartLinkage(mode, this.txtApName.Text, null);
 
