@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
@@ -192,12 +193,22 @@ namespace BLuEforWindows
                     if ((string)request.Attribute("type") != "start_linkage") continue;
                     string apPid = (string)request.Element("pid");
 
-                    // 応答・イベントは BLuE_ApCtrl{C}_Ap{P} のサーバとして送る
-                    var server = new NamedPipeServerStream(string.Format("BLuE_ApCtrl{0}_Ap{1}", _CtrlPid, apPid), PipeDirection.Out);
-                    server.WaitForConnection();
+                    // 応答・イベントは BLuE_ApCtrl{C}_Ap{P} のサーバとして送る。
+                    // Unix の NamedPipeServerStream は接続後も待ち受けを続け、次の連携を始めるアプリが閉じかけの
+                    // このサーバに繋がってしまうので、Windows の 1 インスタンスのパイプと同じく受け入れたら
+                    // 待ち受けを閉じる（パスは .NET・Mono の Unix の名前付きパイプと同じ）
+                    string path = Path.Combine(Path.GetTempPath(), string.Format("CoreFxPipe_BLuE_ApCtrl{0}_Ap{1}", _CtrlPid, apPid));
+                    Socket server;
+                    using (var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
+                    {
+                        listener.Bind(new UnixDomainSocketEndPoint(path));
+                        listener.Listen(1);
+                        server = listener.Accept();
+                    }
+                    File.Delete(path);
                     lock (_Lock)
                     {
-                        _Writer = new StreamWriter(server) { AutoFlush = true };
+                        _Writer = new StreamWriter(new NetworkStream(server, true)) { AutoFlush = true };
                         _PushMode = (string)request.Element("ap_type") != "ACD";
                         _Ready = 0;
                         _Waiting.Clear();
@@ -243,7 +254,7 @@ namespace BLuEforWindows
                         }
                     }
                 }
-                catch (Exception ex) when (ex is XmlException || ex is IOException || ex is ObjectDisposedException)
+                catch (Exception ex) when (ex is XmlException || ex is IOException)
                 {
                     Console.Error.WriteLine(ex.Message);
                 }
