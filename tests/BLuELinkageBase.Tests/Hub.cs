@@ -65,12 +65,13 @@ namespace BLuELinkageBase.Tests
             var limit = DateTime.Now.AddSeconds(10);
             lock (_Lines)
             {
-                while (Lines(text).Count < count)
+                List<string> lines;
+                while ((lines = Lines(text)).Count < count)
                 {
                     Assert.True(DateTime.Now < limit, "ハブの出力待ちタイムアウト: " + text);
                     Monitor.Wait(_Lines, 100);
                 }
-                return Lines(text)[count - 1];
+                return lines[count - 1];
             }
         }
 

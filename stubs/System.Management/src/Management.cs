@@ -12,7 +12,7 @@ namespace System.Management
     /// <summary>
     /// WMI オブジェクト（プロパティ名と値の組）
     /// </summary>
-    public class ManagementBaseObject : IDisposable
+    public class ManagementBaseObject
     {
         /// <summary>
         /// プロパティ
@@ -26,10 +26,6 @@ namespace System.Management
         {
             get { return _Properties.TryGetValue(propertyName, out var value) ? value : null; }
             internal set { _Properties[propertyName] = value; }
-        }
-
-        public void Dispose()
-        {
         }
     }
 
