@@ -168,12 +168,18 @@ namespace BLuELinkageBase.Logic
                                         if ("response".Equals(actionTypeNode.Name))
                                         {
                                             // レスポンスの場合、レスポンスキューに格納
-                                            _ReadResponseQueue.Enqueue(response);
+                                            lock (_ReadResponseQueue)
+                                            {
+                                                _ReadResponseQueue.Enqueue(response);
+                                            }
                                         }
                                         else if ("event".Equals(actionTypeNode.Name))
                                         {
                                             // イベント発生の場合、イベントキューに格納
-                                            _ReadEventQueue.Enqueue(response);
+                                            lock (_ReadEventQueue)
+                                            {
+                                                _ReadEventQueue.Enqueue(response);
+                                            }
                                         }
 
                                         ApLogger.GetInstance().Output(LogId.D3004, new string[] { PipeNameForRead });
@@ -331,8 +337,11 @@ namespace BLuELinkageBase.Logic
                     // the application must connect here before any queued request is sent.
                     using (var pipeServer = new NamedPipeServerStream(PipeNameForWrite, PipeDirection.Out))
                     {
-                        // 接続待機
-                        pipeServer.WaitForConnection();
+                        // 接続待機（StopTask でパイプを閉じて待機を抜ける）
+                        using (_WriteTaskTokenSource.Token.Register(pipeServer.Dispose))
+                        {
+                            pipeServer.WaitForConnection();
+                        }
 
                         using (var sw = new StreamWriter(pipeServer))
                         {
@@ -341,10 +350,17 @@ namespace BLuELinkageBase.Logic
                             {
                                 // At most one request is sent per 100 ms round, so a backlog of 10
                                 // requests takes about a second to send.
-                                if (0 < _WriteRequestQueue.Count)
+                                string request = null;
+                                lock (_WriteRequestQueue)
                                 {
-                                    string request = _WriteRequestQueue.Dequeue();
+                                    if (0 < _WriteRequestQueue.Count)
+                                    {
+                                        request = _WriteRequestQueue.Dequeue();
+                                    }
+                                }
 
+                                if (null != request)
+                                {
                                     // パイプに値を出力
                                     sw.WriteLine(request);
                                     // Flush after each line so the application gets every request
@@ -366,8 +382,8 @@ namespace BLuELinkageBase.Logic
                     ApLogger.GetInstance().Output(LogId.E3008, new string[] { strErrNo });
                     // A broken write pipe also ends any pending response wait, since no request
                     // can be sent and no reply can follow.
-                    _ReadValueTokenSource.Cancel();
-                    PostProcess.Invoke(this, null);
+                    _ReadValueTokenSource?.Cancel();
+                    PostProcess?.Invoke(this, null);
                 }
                 catch (Exception e)
                 {
@@ -441,7 +457,7 @@ namespace BLuELinkageBase.Logic
         /// </summary>
         public void StopReadValueWait()
         {
-            _ReadValueTokenSource.Cancel();
+            _ReadValueTokenSource?.Cancel();
         }
 
         /// <summary>
@@ -451,8 +467,14 @@ namespace BLuELinkageBase.Logic
         {
             // Queued events are left as they are, so pending ChangeStatus and PushValue events are
             // still raised.
-            _ReadResponseQueue.Clear();
-            _WriteRequestQueue.Clear();
+            lock (_ReadResponseQueue)
+            {
+                _ReadResponseQueue.Clear();
+            }
+            lock (_WriteRequestQueue)
+            {
+                _WriteRequestQueue.Clear();
+            }
         }
 
         //**************************************************************************
