@@ -115,7 +115,10 @@ namespace BLuESample.UI
 
         private void btnClear_Click(object sender, EventArgs e)
         {
-            _Message.Clear();
+            lock (_Message)
+            {
+                _Message.Clear();
+            }
 
             this.txtMessage.Text = string.Empty;
         }
@@ -220,17 +223,21 @@ namespace BLuESample.UI
         /// </summary>
         private void AppendMessage(string str)
         {
-            // The lock keeps appends from concurrent handler tasks from interleaving. The whole
-            // buffer is re-rendered each time, and Invoke waits for the UI thread to do it.
+            // The lock keeps appends from concurrent handler tasks and the clear button from
+            // interleaving. The whole buffer is re-rendered each time, and Invoke waits for the UI
+            // thread to do it; the lock is not held while waiting, since the UI thread takes it too.
             lock (_Message)
             {
                 _Message.AppendLine(str);
+            }
 
-                this.Invoke(new Action(() =>
+            this.Invoke(new Action(() =>
+            {
+                lock (_Message)
                 {
                     this.txtMessage.Text = _Message.ToString();
-                }));
-            }
+                }
+            }));
         }
 
         /// <summary>
