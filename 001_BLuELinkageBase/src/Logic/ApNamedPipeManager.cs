@@ -123,6 +123,8 @@ namespace BLuELinkageBase.Logic
         public void StartReadTask()
         {
             _ReadTaskTokenSource = new CancellationTokenSource();
+            // 各ループはこの連携のトークンを見る（次の StartReadTask でフィールドが替わっても止まる）
+            var token = _ReadTaskTokenSource.Token;
 
             _ReadTask = Task.Factory.StartNew(() =>
             {
@@ -131,7 +133,7 @@ namespace BLuELinkageBase.Logic
                     using (var pipeClient = new NamedPipeClientStream(".", PipeNameForRead, PipeDirection.In))
                     {
                         // 100ミリ秒の待機を最大限繰り返す
-                        while (!_ReadTaskTokenSource.IsCancellationRequested)
+                        while (!token.IsCancellationRequested)
                         {
                             try
                             {
@@ -151,7 +153,7 @@ namespace BLuELinkageBase.Logic
                             using (var sr = new StreamReader(pipeClient))
                             {
                                 // キャンセルが要求されていない場合繰り返す
-                                while (!_ReadTaskTokenSource.IsCancellationRequested && pipeClient.IsConnected)
+                                while (!token.IsCancellationRequested && pipeClient.IsConnected)
                                 {
                                     // 1行分の文字列を受信する
                                     string response = sr.ReadLine();
@@ -215,7 +217,7 @@ namespace BLuELinkageBase.Logic
             _EventQueueTask = Task.Factory.StartNew(() =>
             {
                 // キャンセルが要求されていない場合繰り返す
-                while (!_ReadTaskTokenSource.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     // The queue stays locked while the handler runs, so at most one event is
                     // raised at a time and in arrival order.
@@ -328,6 +330,8 @@ namespace BLuELinkageBase.Logic
         public void StartWriteTask()
         {
             _WriteTaskTokenSource = new CancellationTokenSource();
+            // ループはこの連携のトークンを見る（次の StartWriteTask でフィールドが替わっても止まる）
+            var token = _WriteTaskTokenSource.Token;
 
             _WriteTask = Task.Factory.StartNew(() =>
             {
@@ -338,7 +342,7 @@ namespace BLuELinkageBase.Logic
                     using (var pipeServer = new NamedPipeServerStream(PipeNameForWrite, PipeDirection.Out))
                     {
                         // 接続待機（StopTask でパイプを閉じて待機を抜ける）
-                        using (_WriteTaskTokenSource.Token.Register(pipeServer.Dispose))
+                        using (token.Register(pipeServer.Dispose))
                         {
                             pipeServer.WaitForConnection();
                         }
@@ -346,7 +350,7 @@ namespace BLuELinkageBase.Logic
                         using (var sw = new StreamWriter(pipeServer))
                         {
                             // キャンセルが要求されていない場合繰り返す
-                            while (!_WriteTaskTokenSource.IsCancellationRequested)
+                            while (!token.IsCancellationRequested)
                             {
                                 // At most one request is sent per 100 ms round, so a backlog of 10
                                 // requests takes about a second to send.
