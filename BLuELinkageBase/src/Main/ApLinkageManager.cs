@@ -1,5 +1,6 @@
 using Common;
 using BLuELinkageBase.Common;
+using BLuELinkageBase.Common.Constant;
 using BLuELinkageBase.Common.Logging;
 using BLuELinkageBase.Logic;
 using System;
@@ -29,7 +30,7 @@ namespace BLuELinkageBase.Main
         /// <summary>
         /// パイプ読み取りタイムアウト
         /// </summary>
-        private int _PipeReadTimeout = 5000;
+        private int _PipeReadTimeout = Constant.PIPE_READ_TIMEOUT;
 
         /// <summary>
         /// BLuEが払いした起動ID
@@ -132,7 +133,7 @@ namespace BLuELinkageBase.Main
                 {
                     // The code is the enum name plus the value in hex without leading zeros, e.g.
                     // "App:0x7003".
-                    string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), 0x7003);
+                    string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), (int)AppErrorCode.ParameterError);
                     ApLogger.GetInstance().Output(LogId.E3009, new object[] { errorCode, "アプリ名称", apName });
                     return CommonResult.Create(ResultStatus.Failure, errorCode);
                 }
@@ -141,14 +142,14 @@ namespace BLuELinkageBase.Main
                 if (string.IsNullOrEmpty(arg))
                 {
                     // The fallback is sent as ap_id unchanged and is never format-checked.
-                    arg = "BLuESample";
+                    arg = Constant.APP_ID_DEFAULT;
                 }
                 else
                 {
                     //オプション引数の形式チェック
                     if (!Regex.IsMatch(arg, "^\\d{4}_\\d{4}$"))
                     {
-                        string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), 0x7003);
+                        string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), (int)AppErrorCode.ParameterError);
                         ApLogger.GetInstance().Output(LogId.E3009, new object[] { errorCode, "オプション引数", arg });
                         return CommonResult.Create(ResultStatus.Failure, errorCode);
                     }
@@ -191,7 +192,7 @@ namespace BLuELinkageBase.Main
                     _NamedPipeManager.StartReadTask();
 
                     //連携開始の要求
-                    string ap_type = LinkageMode == LinkageMode.Request ? "ACD" : "EXL";
+                    string ap_type = LinkageMode == LinkageMode.Request ? Constant.AP_TYPE_ACD : Constant.AP_TYPE_EXL;
                     string message = string.Concat(@"<?xml version=""1.0"" encoding=""UTF-8"" ?>",
                                        @"<blue>",
                                        string.Format(@"<request type=""{0}"">", "start_linkage"),
@@ -221,7 +222,7 @@ namespace BLuELinkageBase.Main
                         _NamedPipeManager.PushValue -= OnPushValue;
 
                         ApLogger.GetInstance().Output(LogId.E3002, new object[] { _NamedPipeManager.PipeNameForRead, this._PipeReadTimeout });
-                        string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), 0x7002);
+                        string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), (int)AppErrorCode.ResponseError);
                         ApLogger.GetInstance().Output(LogId.E3003, new object[] { errorCode });
                         ret = CommonResult.Create(ResultStatus.Failure, errorCode);
                     }
@@ -291,7 +292,7 @@ namespace BLuELinkageBase.Main
                 }
                 else
                 {
-                    string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), 0x7001);
+                    string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), (int)AppErrorCode.LinkageError);
                     ApLogger.GetInstance().Output(LogId.E3003, new object[] { errorCode });
                     ret = CommonResult.Create(ResultStatus.Failure, errorCode);
                 }
@@ -359,7 +360,7 @@ namespace BLuELinkageBase.Main
                 if (string.IsNullOrEmpty(responseMessage))
                 {
                     ApLogger.GetInstance().Output(LogId.E3002, new object[] { _NamedPipeManager.PipeNameForRead, this._PipeReadTimeout });
-                    string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), 0x7002);
+                    string errorCode = string.Format("{0}:0x{1:X}", CommonErrorPrefix.App.ToString(), (int)AppErrorCode.ResponseError);
                     ApLogger.GetInstance().Output(LogId.E3004, new object[] { errorCode });
                     ret = CommonResult.Create(ResultStatus.Failure, errorCode);
                 }
@@ -471,9 +472,9 @@ namespace BLuELinkageBase.Main
                         this._PipeReadTimeout = (int)paramDic["PipeReadTimeout"];
                     }
                     //ログ設定パス指定がある場合
-                    if (paramDic.ContainsKey("LogConfigPath"))
+                    if (paramDic.ContainsKey(Constant.KEY_LOG_CONFIG_PATH))
                     {
-                        ApLogger.GetInstance().Initialize((string)paramDic["LogConfigPath"]);
+                        ApLogger.GetInstance().Initialize((string)paramDic[Constant.KEY_LOG_CONFIG_PATH]);
                     }
                 }
             }
