@@ -266,7 +266,6 @@ namespace BLuELinkageBase.Logic
         {
             // Responses come only from the read task, which queues every line whose last child
             // under "blue" is named "response"; event lines never reach this method.
-            var queue = _ReadResponseQueue;
 
             // 値取得キャンセルトークン
             _ReadValueTokenSource = new CancellationTokenSource();
@@ -285,12 +284,12 @@ namespace BLuELinkageBase.Logic
                         return null;
                     }
 
-                    lock (queue)
+                    lock (_ReadResponseQueue)
                     {
-                        if (0 < queue.Count)
+                        if (0 < _ReadResponseQueue.Count)
                         {
                             // キュー内の値を取得
-                            return queue.Dequeue();
+                            return _ReadResponseQueue.Dequeue();
                         }
                     }
 
@@ -301,12 +300,12 @@ namespace BLuELinkageBase.Logic
             {
                 while (!_ReadValueTokenSource.IsCancellationRequested)
                 {
-                    lock (queue)
+                    lock (_ReadResponseQueue)
                     {
-                        if (0 < queue.Count)
+                        if (0 < _ReadResponseQueue.Count)
                         {
                             // キュー内の値を取得
-                            return queue.Dequeue();
+                            return _ReadResponseQueue.Dequeue();
                         }
                     }
 

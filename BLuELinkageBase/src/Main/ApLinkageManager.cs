@@ -722,7 +722,7 @@ namespace BLuELinkageBase.Main
                     {
                         for (int cnt = 0; cnt < objCount; cnt++)
                         {
-                            var obj = (XmlNode)objectList[cnt];
+                            var obj = objectList[cnt];
                             string push_ln = obj.SelectSingleNode(@"ln").InnerText;//Ln
                             string push_model = obj.SelectSingleNode(@"model").InnerText;//model
                             string push_serial = obj.SelectSingleNode(@"serial").InnerText;//serial
